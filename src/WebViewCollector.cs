@@ -425,17 +425,17 @@ public sealed class WebViewCollector
 
             AppPaths.EnsureUnderRoot(AppPaths.AppRoot, AppPaths.EventLog);
             // Scans newest first and returns the latest roundOpened with usable identifiers.
-            // Property names match the stored record's casing. One unparsable line ends the scan
+            // Property names are the ones ConnectorEventStore writes. One unparsable line ends the scan
             // and yields null.
             foreach (var line in File.ReadLines(AppPaths.EventLog).Reverse())
             {
                 using var document = JsonDocument.Parse(line);
                 var root = document.RootElement;
-                if (!root.TryGetProperty("Type", out var type) ||
+                if (!root.TryGetProperty("type", out var type) ||
                     type.GetString() != "WS_EVENT" ||
-                    !root.TryGetProperty("EventName", out var eventName) ||
+                    !root.TryGetProperty("eventName", out var eventName) ||
                     eventName.GetString() != "roundOpened" ||
-                    !root.TryGetProperty("Payload", out var payload))
+                    !root.TryGetProperty("payload", out var payload))
                 {
                     continue;
                 }

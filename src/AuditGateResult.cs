@@ -1,0 +1,3 @@
+namespace LanroTec.Connector;
+
+public sealed record AuditGateResult(bool Allowed, string Title, string Detail);
