@@ -80,10 +80,12 @@ public sealed class WebViewCollectorTests
 
         connector.Post("WS_EVENT", "roundClosed", new { roundId = 1 }, schemaVersion: 2);
         connector.Post("COOKIE_DUMP", "all", new { });
+        connector.Post("WS_EVENT", "leak", new { note = "eyJhbGciOiJIUzI1NiJ9.eyJzdWIiOiIxIn0.c2ln" });
         connector.Post("WS_EVENT", "roundOpened", new { leagueId = 7, roundId = 42 });
         TestHome.WaitUntil(() => connector.Events.Count == 1);
 
         Assert.Equal("roundOpened", connector.Events[0].DisplayName);
+        Assert.Contains("Blocked bridge event containing forbidden credential material.", connector.Statuses);
         var line = Assert.Single(File.ReadAllLines(AppPaths.EventLog));
         Assert.Contains("\"type\":\"WS_EVENT\",\"eventName\":\"roundOpened\"", line);
         Assert.Contains("\"payload\":{\"leagueId\":7,\"roundId\":42}", line);
