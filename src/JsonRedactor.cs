@@ -9,7 +9,7 @@ namespace LanroTec.Connector;
 /// </summary>
 public static class JsonRedactor
 {
-    public const string Redacted = "[REDACTED]";
+    private const string Redacted = "[REDACTED]";
 
     // Names are compared lowercased with separators removed, so Set-Cookie, access_token and
     // X-API-Key all match.

@@ -57,7 +57,7 @@ public sealed class CoreWebView2
         NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(true));
         var page = Environment.GetEnvironmentVariable("WEBVIEW2_STANDIN_PAGE");
         if (uri.StartsWith("https:", StringComparison.OrdinalIgnoreCase) && !string.IsNullOrEmpty(page))
-            foreach (var line in File.ReadAllLines(page).Where(line => line.Trim().Length > 0))
+            foreach (var line in File.ReadAllLines(page).Where(line => !string.IsNullOrWhiteSpace(line)))
                 PostPageMessage(line);
     }, null);
 
