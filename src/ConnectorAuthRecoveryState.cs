@@ -80,7 +80,7 @@ public sealed class ConnectorAuthRecoveryState
         status = default;
         if (!payload.TryGetProperty("status", out var statusElement)) return false;
         // Accepts a number or a numeric string, so both 401 and "401" count.
-        if (statusElement.TryGetInt32(out status)) return true;
+        if (statusElement.ValueKind == JsonValueKind.Number && statusElement.TryGetInt32(out status)) return true;
         return statusElement.ValueKind == JsonValueKind.String &&
                int.TryParse(statusElement.GetString(), out status);
     }

@@ -96,7 +96,7 @@ public sealed class WebViewCollectorTests
     {
         var connector = new Connector().Start();
 
-        connector.Post("API_RESPONSE", RoundState, new { status = 401 });
+        connector.Post("API_RESPONSE", RoundState, new { status = "401" });
         connector.WaitForStatus("Edge session reloaded.");
         connector.Post("API_RESPONSE", RoundState, new { status = 401 });
         connector.WaitForStatus("GoMining login required.");
