@@ -1,5 +1,3 @@
-using System.Diagnostics.CodeAnalysis;
-
 namespace LanroTec.Connector;
 
 internal static class Program
